@@ -90,11 +90,13 @@ namespace MyPhone_datasource.Tests
         }
 
         [Fact]
-        public void ReadsNoMoreRowsThanRequested()
+        public void ReadsBatchesOfNoMoreRowsThanRequestedInTurn()
         {
             _datasource.Initialize(_settings, true);
 
-            Assert.Equal(10, _datasource.ReadRows(10).Count);
+            Assert.Equal(50, _datasource.ReadRows(50).Count);
+            Assert.Equal(new[] { "n51", "n52", "n53", "n54" }, _datasource.ReadRows(4).Select(aRow => aRow[0]));
+            Assert.Equal(new[] { "Supplier" }, _datasource.ReadRows(10).Select(aRow => aRow[0]));
         }
 
         [Fact]

@@ -28,6 +28,7 @@ namespace RUCS2017DatasourceMyPhoner
         private int _pagecount;
         private JObject _totallistsandcount;
         private int _totalpagenumber;
+        private int _leadsbefore;
         private List<String> _phonekeys;
 
         protected override bool AddDatasourceRows(ref int aIndex, int aRequestSize, int? aTotal, List<string[]> aList)
@@ -48,6 +49,7 @@ namespace RUCS2017DatasourceMyPhoner
             }
             
 
+            _leadsbefore = 0;
             foreach (var lead in _totallistsandcount)
             {
                 if(AddDatasourceRows(ref aIndex, aRequestSize, aTotal, aList, lead.Key, lead.Value) == false)
@@ -128,7 +130,10 @@ namespace RUCS2017DatasourceMyPhoner
                    
 
               
-                _pagecount = 1;
+                int leadsread = _leadscount - _leadsbefore;
+                _leadsbefore += (int)aLeadsValue;
+                _pagecount = leadsread / 50 + 1;
+                int position = (_pagecount - 1) * 50;
                 while (_pagecount <= _totalpagenumber)
                 {
                     HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(_settings.ServerUrl + "api/v2/lists/" + aLeadsKey + "/leads" + "?page=" + _pagecount);
@@ -151,6 +156,10 @@ namespace RUCS2017DatasourceMyPhoner
                                     foreach (var content in JToken.Parse(result))
                                     {
                                       
+                                        if (position++ < leadsread)
+                                        {
+                                            continue;
+                                        }
                                         if (aIndex >= aRequestSize)
                                         {
                                             return false;
