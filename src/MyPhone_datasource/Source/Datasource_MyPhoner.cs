@@ -50,9 +50,9 @@ namespace RUCS2017DatasourceMyPhoner
             
 
             _leadsbefore = 0;
-            foreach (var lead in _totallistsandcount)
+            foreach (var list in _totallistsandcount)
             {
-                if(AddDatasourceRows(ref aIndex, aRequestSize, aTotal, aList, lead.Key, lead.Value) == false)
+                if(AddDatasourceRows(ref aIndex, aRequestSize, aTotal, aList, list.Key, list.Value) == false)
                 {
                     break;
                 }
@@ -92,10 +92,10 @@ namespace RUCS2017DatasourceMyPhoner
                     {
                         var result = streamReader.ReadToEnd();
                         _totallistsandcount = new JObject();
-                        foreach (var lead in JToken.Parse(result))
+                        foreach (var list in JToken.Parse(result))
                         {
-                            string key = (string)lead["id"];
-                            int value = (int)lead["leads_count"];
+                            string key = (string)list["id"];
+                            int value = (int)list["leads_count"];
                             _total += value;
                         _totallistsandcount.Add(new JProperty(key, value));
 
@@ -108,7 +108,7 @@ namespace RUCS2017DatasourceMyPhoner
         }
 
 
-        protected bool AddDatasourceRows(ref int aIndex, int aRequestSize, int? aTotal, List<string[]> aList, string aLeadsKey, JToken aLeadsValue)
+        protected bool AddDatasourceRows(ref int aIndex, int aRequestSize, int? aTotal, List<string[]> aList, string aListId, JToken aLeadsCount)
         {
             
             if (aIndex >= aRequestSize)
@@ -118,9 +118,9 @@ namespace RUCS2017DatasourceMyPhoner
 
             try
             {
-                if((int)aLeadsValue > 50)
+                if((int)aLeadsCount > 50)
                 {
-                    float leadsperpage = (float)((float)aLeadsValue / 50);
+                    float leadsperpage = (float)((float)aLeadsCount / 50);
                     _totalpagenumber = (int)Math.Ceiling((double)leadsperpage);
                 }
                 else
@@ -131,12 +131,12 @@ namespace RUCS2017DatasourceMyPhoner
 
               
                 int leadsread = _leadscount - _leadsbefore;
-                _leadsbefore += (int)aLeadsValue;
+                _leadsbefore += (int)aLeadsCount;
                 _pagecount = leadsread / 50 + 1;
                 int position = (_pagecount - 1) * 50;
                 while (_pagecount <= _totalpagenumber)
                 {
-                    HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(_settings.ServerUrl + "api/v2/lists/" + aLeadsKey + "/leads" + "?page=" + _pagecount);
+                    HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(_settings.ServerUrl + "api/v2/lists/" + aListId + "/leads" + "?page=" + _pagecount);
                     httpWebRequest.Headers.Add("Authorization: Token " + _settings.APIKey);
                     httpWebRequest.Accept = _accept;
                     httpWebRequest.ContentType = _contentType;
@@ -153,7 +153,7 @@ namespace RUCS2017DatasourceMyPhoner
                                 {
                                     var result = streamReader.ReadToEnd();
 
-                                    foreach (var content in JToken.Parse(result))
+                                    foreach (var lead in JToken.Parse(result))
                                     {
                                       
                                         if (position++ < leadsread)
@@ -166,13 +166,13 @@ namespace RUCS2017DatasourceMyPhoner
                                         }
                                         ++_leadscount;
 
-                                        string popupurl = (string)content["url"];
-                                        string name = (string)content["primary_identifier"];
+                                        string popupurl = (string)lead["url"];
+                                        string name = (string)lead["primary_identifier"];
 
                                         JObject contactphones = new JObject();
                                         if (!String.IsNullOrEmpty(popupurl))
                                         {
-                                            foreach (JProperty prop in content["lead_data"])
+                                            foreach (JProperty prop in lead["lead_data"])
                                             {                                               
                                                 if (_phonekeys.Any(prop.Name.Equals) && !String.IsNullOrEmpty((string)prop))
                                                 {
@@ -304,10 +304,10 @@ namespace RUCS2017DatasourceMyPhoner
 
             List<String> _keys = new List<String>();
 
-            foreach (var lead in _totallistsandcount)
+            foreach (var list in _totallistsandcount)
             {
 
-                HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(_settings.ServerUrl + "api/v2/lists/" + lead.Key + "/columns");
+                HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(_settings.ServerUrl + "api/v2/lists/" + list.Key + "/columns");
                 httpWebRequest.Headers.Add("Authorization: Token " + _settings.APIKey);
                 httpWebRequest.Accept = _accept;
                 httpWebRequest.ContentType = _contentType;
@@ -324,13 +324,13 @@ namespace RUCS2017DatasourceMyPhoner
                             {
                                 var result = streamReader.ReadToEnd();
 
-                                foreach (var content in JToken.Parse(result))
+                                foreach (var column in JToken.Parse(result))
                                 {
 
-                                    if ((string)content["input_type"] == "tel")
+                                    if ((string)column["input_type"] == "tel")
                                     {
               
-                                        _keys.Add((string)content["key"]);
+                                        _keys.Add((string)column["key"]);
                                     }
 
                                 }
