@@ -25,7 +25,7 @@ namespace RUCS2017DatasourceMyPhoner
 
         private int _total;
         private int _leadscount;
-        private int _pagecount;
+        private int _pagenumber;
         private JObject _totallistsandcount;
         private int _totalpagenumber;
         private int _leadsbefore;
@@ -120,8 +120,8 @@ namespace RUCS2017DatasourceMyPhoner
             {
                 if((int)aLeadsCount > 50)
                 {
-                    float leadsperpage = (float)((float)aLeadsCount / 50);
-                    _totalpagenumber = (int)Math.Ceiling((double)leadsperpage);
+                    float pages = (float)((float)aLeadsCount / 50);
+                    _totalpagenumber = (int)Math.Ceiling((double)pages);
                 }
                 else
                 {
@@ -132,11 +132,11 @@ namespace RUCS2017DatasourceMyPhoner
               
                 int leadsread = _leadscount - _leadsbefore;
                 _leadsbefore += (int)aLeadsCount;
-                _pagecount = leadsread / 50 + 1;
-                int position = (_pagecount - 1) * 50;
-                while (_pagecount <= _totalpagenumber)
+                _pagenumber = leadsread / 50 + 1;
+                int position = (_pagenumber - 1) * 50;
+                while (_pagenumber <= _totalpagenumber)
                 {
-                    HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(_settings.ServerUrl + "api/v2/lists/" + aListId + "/leads" + "?page=" + _pagecount);
+                    HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(_settings.ServerUrl + "api/v2/lists/" + aListId + "/leads" + "?page=" + _pagenumber);
                     httpWebRequest.Headers.Add("Authorization: Token " + _settings.APIKey);
                     httpWebRequest.Accept = _accept;
                     httpWebRequest.ContentType = _contentType;
@@ -201,7 +201,7 @@ namespace RUCS2017DatasourceMyPhoner
                         }
                     }
 
-                    ++_pagecount;
+                    ++_pagenumber;
                 }             
               
             }
@@ -302,7 +302,7 @@ namespace RUCS2017DatasourceMyPhoner
         protected List<String> GetColumnNames()
         {
 
-            List<String> _keys = new List<String>();
+            List<String> keys = new List<String>();
 
             foreach (var list in _totallistsandcount)
             {
@@ -330,7 +330,7 @@ namespace RUCS2017DatasourceMyPhoner
                                     if ((string)column["input_type"] == "tel")
                                     {
               
-                                        _keys.Add((string)column["key"]);
+                                        keys.Add((string)column["key"]);
                                     }
 
                                 }
@@ -341,7 +341,7 @@ namespace RUCS2017DatasourceMyPhoner
 
             }
 
-            _phonekeys = _keys.Distinct().ToList();
+            _phonekeys = keys.Distinct().ToList();
 
             return _phonekeys;
         }
