@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.IO;
 using System.Linq;
-using System.Linq.Expressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using CloudCTI.Datasource2;
@@ -120,8 +119,8 @@ namespace RUCS2017DatasourceMyPhoner
             {
                 if((int)aLeadsCount > 50)
                 {
-                    float pages = (float)((float)aLeadsCount / 50);
-                    _totalpagenumber = (int)Math.Ceiling((double)pages);
+                    float pages = (float)aLeadsCount / 50;
+                    _totalpagenumber = (int)Math.Ceiling(pages);
                 }
                 else
                 {
@@ -195,7 +194,7 @@ namespace RUCS2017DatasourceMyPhoner
                         }
                         else
                         {
-                            FireLogEvent(TDatasourceLogLevelEnum.llWarning, string.Format("No response data found."));
+                            FireLogEvent(TDatasourceLogLevelEnum.llWarning, "No response data found.");
                             Failed = true;
                             return false;
                         }
